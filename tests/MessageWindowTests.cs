@@ -1,0 +1,117 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Micaps.AddIn.UDPMessageCenter;
+using Xunit;
+
+namespace UDPMessageCenter.Tests
+{
+    /// <summary>
+    /// The window as the host uses it: built by MessageInstance.Instance on a thread that runs the
+    /// message loop, named "alice" and bound to a free port.
+    /// </summary>
+    public class Station
+    {
+        public const string Name = "alice";
+        public readonly BlockingCollection<object> Received = new BlockingCollection<object>();
+        public MessageWindow Window;
+        public ushort Port;
+
+        public Station()
+        {
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                Window = MessageInstance.Instance;
+                Window.PropertyChanged += (sender, e) => Received.Add(Window.ReceivedMessage);
+                MessageWindow.setLocalName(Name);
+                Port = MessageWindow.autoBind(20000, 20999);
+                ready.Set();
+                Application.Run();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            ready.WaitOne();
+        }
+
+        public void Send(string text)
+        {
+            MessageWindow.sendDataToClient(text, text.Length, "127.0.0.1", Port);
+        }
+
+        public T Next<T>()
+        {
+            object message;
+            Assert.True(Received.TryTake(out message, 10000), "nothing received");
+            return Assert.IsType<T>(message);
+        }
+    }
+
+    public class MessageWindowTests : IClassFixture<Station>
+    {
+        private readonly Station station;
+
+        public MessageWindowTests(Station station)
+        {
+            this.station = station;
+            Assert.NotEqual(0, station.Port);
+        }
+
+        [Fact]
+        public void DataSentToTheBoundPortArrivesAsNotifyAndProducts()
+        {
+            int before = station.Window.AllMessage.Count;
+            station.Send("NOTIFY hello");
+            Notify notify = station.Next<Notify>();
+            Assert.Equal(" hello", notify.NotifyMessage);
+            station.Send("PRODUCTS a b");
+            Products products = station.Next<Products>();
+            Assert.Equal(" a b", products.Product);
+            Assert.Same(products, station.Window.ReceivedMessage);
+            Assert.Equal(new object[] { notify, products }, station.Window.AllMessage.Skip(before));
+        }
+
+        [Fact]
+        public void TextWithoutSpaceAndWarningSignalAddNothing()
+        {
+            int before = station.Window.AllMessage.Count;
+            station.Send("NOTIFY");
+            station.Send("WARNINGSIGNAL x");
+            station.Send("NOTIFY end");
+            Assert.Equal(" end", station.Next<Notify>().NotifyMessage);
+            Assert.Equal(before + 1, station.Window.AllMessage.Count);
+        }
+
+        [Fact]
+        public void APortInUseIsNotBound()
+        {
+            Assert.False(MessageWindow.bindPort(station.Port));
+            station.Send("NOTIFY still");
+            Assert.Equal(" still", station.Next<Notify>().NotifyMessage);
+        }
+
+        [Fact]
+        public void RegisteringAtItsOwnPortMakesTheStationItsOwnLoginServer()
+        {
+            MessageWindow.regToServer("127.0.0.1", station.Port);
+            PEERINFO server = station.Next<ServerList>().Servers.Single();
+            Assert.Equal(Station.Name, server.m_strPeerName);
+            Assert.Equal(station.Port, server.m_iPeerPort);
+            Assert.Equal(Station.Name + "@" + Station.Name, station.Next<UserList>().Users.Single().ToString());
+
+            string text = "NOTIFY live";
+            MessageWindow.sendDataToLiveUser(text, text.Length, "127.0.0.1", station.Port, Station.Name, "127.0.0.1", station.Port);
+            Assert.Equal(" live", station.Next<Notify>().NotifyMessage);
+
+            MessageWindow.unRegFromServer("127.0.0.1", station.Port);
+            Assert.Empty(station.Next<ServerList>().Servers);
+            Assert.Empty(station.Next<UserList>().Users);
+
+            // No longer a live user: the data goes through the login server, which takes it as its own.
+            text = "NOTIFY forwarded";
+            MessageWindow.sendDataToLiveUser(text, text.Length, "127.0.0.1", 9, Station.Name, "127.0.0.1", station.Port);
+            Assert.Equal(" forwarded", station.Next<Notify>().NotifyMessage);
+        }
+    }
+}
