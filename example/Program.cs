@@ -27,10 +27,11 @@ namespace UDPMessageCenter.Example
                 return 1;
             }
             string address = MessageWindow.getAddrForPeer();
-            Console.WriteLine("listening on " + address + ":" + MessageWindow.getPortForPeer());
+            ushort port = MessageWindow.getPortForPeer();
+            Console.WriteLine("listening on " + address + ":" + port);
             // A station that registers nowhere is the login server of those who register with it.
             string serverIP = args.Length == 4 ? args[2] : address;
-            ushort serverPort = args.Length == 4 ? ushort.Parse(args[3]) : MessageWindow.getPortForPeer();
+            ushort serverPort = args.Length == 4 ? ushort.Parse(args[3]) : port;
             if (args.Length == 4)
                 MessageWindow.regToServer(serverIP, serverPort);
 

@@ -44,7 +44,7 @@ namespace UDPMessageCenter.Tests
         {
             object message;
             Assert.True(Received.TryTake(out message, 10000), "nothing received");
-            return Assert.IsType<T>(message);
+            return Assert.IsAssignableFrom<T>(message);
         }
     }
 
@@ -105,8 +105,10 @@ namespace UDPMessageCenter.Tests
             Assert.Equal(" live", station.Next<Notify>().NotifyMessage);
 
             MessageWindow.unRegFromServer("127.0.0.1", station.Port);
-            Assert.Empty(station.Next<ServerList>().Servers);
-            Assert.Empty(station.Next<UserList>().Users);
+            // The station posts its server list, the server's answer posts the user list: either comes first.
+            object[] lists = { station.Next<object>(), station.Next<object>() };
+            Assert.Empty(lists.OfType<ServerList>().Single().Servers);
+            Assert.Empty(lists.OfType<UserList>().Single().Users);
 
             // No longer a live user: the data goes through the login server, which takes it as its own.
             text = "NOTIFY forwarded";

@@ -162,14 +162,14 @@ static void controlReceived(char type, char *body, int size, const char *ip, uin
 {
     PEERINFO p, me = self();
     char line[128];
-    int i = find(CLIENTS, ip, port), n;
+    int i, n;
     if (type == 'R' && size >= (int)sizeof p) {
         memcpy(&p, body, sizeof p);
         strcpy(p.loginName, me.loginName);
         strcpy(p.loginIp, me.loginIp);
         p.loginPort = me.loginPort;
         put(CLIENTS, &p, ip, port);
-    } else if (type == 'X' && i >= 0) {
+    } else if (type == 'X' && (i = find(CLIENTS, ip, port)) >= 0) {
         p = lists[CLIENTS][i];
         drop(CLIENTS, i);
     } else if (type == 'A' && size >= (int)sizeof p) {
