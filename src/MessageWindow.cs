@@ -218,12 +218,12 @@ namespace Micaps.AddIn.UDPMessageCenter
                             strReceived = strReceived.Substring(iIndex, strReceived.Length - iIndex);
                             if (messageType == "PRODUCTS")
                             {
-                                _products.Product = strReceived;
+                                _products = new Products() { Product = strReceived };
                                 AddToList(_products);
                             }
                             else if (messageType == "NOTIFY")
                             {
-                                _notify.NotifyMessage = strReceived;
+                                _notify = new Notify() { NotifyMessage = strReceived };
                                 AddToList(_notify);
                             }
                             else if (messageType == "WARNINGSIGNAL")
@@ -254,9 +254,9 @@ namespace Micaps.AddIn.UDPMessageCenter
                         // The native side returns a contiguous array of n2 records plus its count
                         // through the ref argument.
                         IntPtr p2 = getServerList(ref n2);
-                        // Clearing first makes the list a full snapshot; a count of zero leaves it
+                        // A new list each time makes it a full snapshot; a count of zero leaves it
                         // empty and still records and announces the change.
-                        m_objServerList.Clear();
+                        m_objServerList = new List<PEERINFO>();
                         for (int j = 0; j < n2; j++)
                         {
                             //转成结构体
@@ -265,14 +265,14 @@ namespace Micaps.AddIn.UDPMessageCenter
                             //保存该服务器
                             m_objServerList.Add(pInfo);
                             //下一个
-                            int temp = p2.ToInt32();
+                            long temp = p2.ToInt64();
                             // Each step moves by the managed size of one record, which only lands
                             // on the next record while the two layouts agree.
                             temp += Marshal.SizeOf(pInfo);
                             p2 = new IntPtr(temp);
                         }
                         //改变服务列表
-                        _servers.Servers = m_objServerList;
+                        _servers = new ServerList() { Servers = m_objServerList };
                         AddToList(_servers);
                     }
                     else if (l == WM_SWANUSERCHANGE)
@@ -281,7 +281,7 @@ namespace Micaps.AddIn.UDPMessageCenter
                         int n = 0;
                         IntPtr p = getLiveUserList(ref n);
                         //更新在线用户列表
-                        _userList.Clear();
+                        _userList = new List<PEERINFO>();
                         for (int j = 0; j < n; j++)
                         {
                             //转成结构体
@@ -290,12 +290,12 @@ namespace Micaps.AddIn.UDPMessageCenter
                             //保存该用户
                             _userList.Add(pInfo);
                             //下一个
-                            int temp = p.ToInt32();
+                            long temp = p.ToInt64();
                             temp += Marshal.SizeOf(pInfo);
                             p = new IntPtr(temp);
                         }
                         //改变用户列表
-                        _users.Users = _userList;
+                        _users = new UserList() { Users = _userList };
                         AddToList(_users);
                     }
                     recvnum++;
@@ -382,7 +382,7 @@ namespace Micaps.AddIn.UDPMessageCenter
     }
     #region 列表类UserList,Products,ServerList,Notify
     /// <summary>
-    /// The list of online users last read from the native side.
+    /// The list of online users read from the native side at one change.
     /// </summary>
     public class UserList
     {
@@ -404,7 +404,7 @@ namespace Micaps.AddIn.UDPMessageCenter
         }
     }
     /// <summary>
-    /// The body of the last PRODUCTS message.
+    /// The body of one PRODUCTS message.
     /// </summary>
     public class Products
     {
@@ -422,7 +422,7 @@ namespace Micaps.AddIn.UDPMessageCenter
         }
     }    
     /// <summary>
-    /// The server list last read from the native side.
+    /// The server list read from the native side at one change.
     /// </summary>
     public class ServerList
     {
@@ -444,7 +444,7 @@ namespace Micaps.AddIn.UDPMessageCenter
         }
     }
     /// <summary>
-    /// The body of the last NOTIFY message.
+    /// The body of one NOTIFY message.
     /// </summary>
     public class Notify
     {

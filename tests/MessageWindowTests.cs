@@ -1,5 +1,9 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Micaps.AddIn.UDPMessageCenter;
@@ -69,7 +73,13 @@ namespace UDPMessageCenter.Tests
             Products products = station.Next<Products>();
             Assert.Equal(" a b", products.Product);
             Assert.Same(products, station.Window.ReceivedMessage);
-            Assert.Equal(new object[] { notify, products }, station.Window.AllMessage.Skip(before));
+            station.Send("NOTIFY again");
+            Assert.Equal(" again", station.Next<Notify>().NotifyMessage);
+            station.Send("PRODUCTS c");
+            Assert.Equal(" c", station.Next<Products>().Product);
+            // Each entry keeps its own body.
+            Assert.Equal(new[] { " hello", " a b", " again", " c" }, station.Window.AllMessage.Skip(before)
+                .Select(m => m is Notify ? ((Notify)m).NotifyMessage : ((Products)m).Product));
         }
 
         [Fact]
@@ -95,10 +105,29 @@ namespace UDPMessageCenter.Tests
         public void RegisteringAtItsOwnPortMakesTheStationItsOwnLoginServer()
         {
             MessageWindow.regToServer("127.0.0.1", station.Port);
-            PEERINFO server = station.Next<ServerList>().Servers.Single();
+            ServerList servers = station.Next<ServerList>();
+            PEERINFO server = servers.Servers.Single();
             Assert.Equal(Station.Name, server.m_strPeerName);
             Assert.Equal(station.Port, server.m_iPeerPort);
-            Assert.Equal(Station.Name + "@" + Station.Name, station.Next<UserList>().Users.Single().ToString());
+            UserList users = station.Next<UserList>();
+            Assert.Equal(Station.Name + "@" + Station.Name, users.Users.Single().ToString());
+
+            // bob speaks as the stand-in's stations do (0x01, a letter, his record): he registers at alice
+            // and accepts her registration, so each list holds two records.
+            byte[] record = new byte[2 + Marshal.SizeOf(typeof(PEERINFO))];
+            record[0] = 1;
+            record[1] = (byte)'R';
+            Encoding.ASCII.GetBytes("bob").CopyTo(record, 2);
+            var bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            ushort bobPort = (ushort)((IPEndPoint)bob.Client.LocalEndPoint).Port;
+            bob.Send(record, record.Length, "127.0.0.1", station.Port);
+            Assert.Equal(new[] { "alice@alice", "bob@alice" }, station.Next<UserList>().Users.Select(u => u.ToString()));
+            MessageWindow.regToServer("127.0.0.1", bobPort);
+            record[1] = (byte)'A';
+            bob.Send(record, record.Length, "127.0.0.1", station.Port);
+            Assert.Equal(new[] { "alice", "bob" }, station.Next<ServerList>().Servers.Select(s => s.m_strPeerName));
+            MessageWindow.unRegFromServer("127.0.0.1", bobPort);
+            Assert.Equal(Station.Name, station.Next<ServerList>().Servers.Single().m_strPeerName);
 
             string text = "NOTIFY live";
             MessageWindow.sendDataToLiveUser(text, text.Length, "127.0.0.1", station.Port, Station.Name, "127.0.0.1", station.Port);
@@ -109,11 +138,15 @@ namespace UDPMessageCenter.Tests
             object[] lists = { station.Next<object>(), station.Next<object>() };
             Assert.Empty(lists.OfType<ServerList>().Single().Servers);
             Assert.Empty(lists.OfType<UserList>().Single().Users);
+            // Lists announced before stay as they were.
+            Assert.Single(servers.Servers);
+            Assert.Single(users.Users);
 
             // No longer a live user: the data goes through the login server, which takes it as its own.
             text = "NOTIFY forwarded";
             MessageWindow.sendDataToLiveUser(text, text.Length, "127.0.0.1", 9, Station.Name, "127.0.0.1", station.Port);
             Assert.Equal(" forwarded", station.Next<Notify>().NotifyMessage);
+            bob.Close();
         }
     }
 }

@@ -3,7 +3,7 @@
  * forms take them: a ClientMessage of type "_SWF_PostMessageAtom" with {hwnd, msg, wParam, lParam}.
  * Every station also answers registrations, so it is the login server of those who register with it.
  * Control datagrams begin with 0x01 and a letter: 'R'egister, 'X' unregister, 'A'ccepted, 'U'sers,
- * 'F'orward. Pointers handed to the add-in lie below 2 GiB, as its 32-bit walk of the lists needs. */
+ * 'F'orward. Posted pointers lie below 2 GiB, as format-32 ClientMessage values cross X in 32 bits. */
 #include <X11/Xlib.h>
 #include <arpa/inet.h>
 #include <pthread.h>
@@ -33,9 +33,8 @@ typedef struct {
 /* Posted buffers go round a ring of slots, so one stays valid until the window has read it. */
 static struct {
     char slots[SLOTS][SLOTSIZE];
-    PEERINFO copies[3][MAXPEERS];
 } *low;
-static PEERINFO lists[3][MAXPEERS];
+static PEERINFO lists[3][MAXPEERS], copies[3][MAXPEERS];
 static int counts[3], nextSlot, sock = -1, stopping;
 static pthread_t receiver;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER, xlock = PTHREAD_MUTEX_INITIALIZER;
@@ -358,9 +357,9 @@ static PEERINFO *copy(int list, int *num)
 {
     pthread_mutex_lock(&lock);
     *num = counts[list];
-    memcpy(low->copies[list], lists[list], counts[list] * sizeof(PEERINFO));
+    memcpy(copies[list], lists[list], counts[list] * sizeof(PEERINFO));
     pthread_mutex_unlock(&lock);
-    return low->copies[list];
+    return copies[list];
 }
 
 PEERINFO *getServerList(int *num) { return copy(SERVERS, num); }
