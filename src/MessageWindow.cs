@@ -61,7 +61,7 @@ namespace Micaps.AddIn.UDPMessageCenter
     public class MessageWindow : System.Windows.Forms.Form
     {
         private const int WM_USER = 1024;
-        private const int WM_SWAN_MEESAGE = WM_USER + 999;
+        private const int WM_SWAN_MESSAGE = WM_USER + 999;
         //UDP0.2.3.2声明接收消息的窗口消息
         private const int WM_SWAN_LOG = WM_USER + 1000;
         //UDP0.2.3.2声明接收服务器组网日志的窗口消息
@@ -196,7 +196,7 @@ namespace Micaps.AddIn.UDPMessageCenter
             IntPtr lParam = msg.LParam;
             switch (Msg)
             {
-                case WM_SWAN_MEESAGE://收到消息
+                case WM_SWAN_MESSAGE://收到消息
                     // For received data, wParam points to the native bytes and lParam holds their
                     // count; a zero pointer or a count of zero or less skips parsing.
                     int nCopyBytes = lParam.ToInt32();

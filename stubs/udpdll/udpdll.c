@@ -14,7 +14,7 @@
 #include <sys/mman.h>
 #include <unistd.h>
 
-#define WM_SWAN_MEESAGE (1024 + 999)
+#define WM_SWAN_MESSAGE (1024 + 999)
 #define WM_SWAN_LOG (1024 + 1000)
 #define WM_SWAN_STATUS (1024 + 1001)
 enum { SERVERS, USERS, CLIENTS };
@@ -185,7 +185,7 @@ static void controlReceived(char type, char *body, int size, const char *ip, uin
         return;
     } else if (type == 'F' && (n = strnlen(body, size)) < size) {
         if (!strcmp(body, localName))
-            postCopy(WM_SWAN_MEESAGE, body + n + 1, size - n - 1);
+            postCopy(WM_SWAN_MESSAGE, body + n + 1, size - n - 1);
         else
             for (i = 0; i < counts[CLIENTS]; i++)
                 if (!strcmp(lists[CLIENTS][i].name, body))
@@ -217,7 +217,7 @@ static void *receive(void *unused)
             continue;
         d[n] = 0;
         if (d[0] != 1) {
-            postCopy(WM_SWAN_MEESAGE, d, n);
+            postCopy(WM_SWAN_MESSAGE, d, n);
         } else if (n >= 2) {
             inet_ntop(AF_INET, &from.sin_addr, ip, sizeof ip);
             controlReceived(d[1], d + 2, n - 2, ip, ntohs(from.sin_port));
