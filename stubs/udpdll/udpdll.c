@@ -14,9 +14,13 @@
 #include <sys/mman.h>
 #include <unistd.h>
 
-#define WM_SWAN_MESSAGE (1024 + 999)
-#define WM_SWAN_LOG (1024 + 1000)
-#define WM_SWAN_STATUS (1024 + 1001)
+#define WM_USER 1024
+#define WM_SWAN_MESSAGE (WM_USER + 999)
+#define WM_SWAN_LOG (WM_USER + 1000)
+#define WM_SWAN_STATUS (WM_USER + 1001)
+#define WM_SWANSERVERCHANGE 100
+#define WM_SWANUSERCHANGE 101
+#define WM_SWANCLIENTCHANGE 102
 enum { SERVERS, USERS, CLIENTS };
 #define MAXPEERS 64
 #define SLOTS 32
@@ -174,14 +178,14 @@ static void controlReceived(char type, char *body, int size, const char *ip, uin
     } else if (type == 'A' && size >= (int)sizeof p) {
         memcpy(&p, body, sizeof p);
         put(SERVERS, &p, ip, port);
-        post(WM_SWAN_STATUS, 100, 0);
+        post(WM_SWAN_STATUS, WM_SWANSERVERCHANGE, 0);
         return;
     } else if (type == 'U') {
         pthread_mutex_lock(&lock);
         counts[USERS] = size / sizeof p > MAXPEERS ? MAXPEERS : size / sizeof p;
         memcpy(lists[USERS], body, counts[USERS] * sizeof p);
         pthread_mutex_unlock(&lock);
-        post(WM_SWAN_STATUS, 101, 0);
+        post(WM_SWAN_STATUS, WM_SWANUSERCHANGE, 0);
         return;
     } else if (type == 'F' && (n = strnlen(body, size)) < size) {
         if (!strcmp(body, localName))
@@ -193,7 +197,7 @@ static void controlReceived(char type, char *body, int size, const char *ip, uin
         return;
     } else
         return;
-    post(WM_SWAN_STATUS, 102, 0);
+    post(WM_SWAN_STATUS, WM_SWANCLIENTCHANGE, 0);
     n = snprintf(line, sizeof line, "%s %s %s:%u", p.name, type == 'R' ? "came from" : "left from", ip, port);
     postCopy(WM_SWAN_LOG, line, n);
     if (type == 'R')
@@ -330,7 +334,7 @@ void unRegFromServer(const char *ip, uint16_t port)
     control('X', NULL, 0, ip, port);
     if ((i = find(SERVERS, ip, port)) >= 0)
         drop(SERVERS, i);
-    post(WM_SWAN_STATUS, 100, 0);
+    post(WM_SWAN_STATUS, WM_SWANSERVERCHANGE, 0);
 }
 
 /* To a live user straight; else through its login server, which hands it on to that name. */
