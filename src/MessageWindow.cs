@@ -190,11 +190,9 @@ namespace Micaps.AddIn.UDPMessageCenter
         }
         protected override void WndProc(ref System.Windows.Forms.Message msg)
         {
-            IntPtr hWnd = msg.HWnd;
-            int Msg = msg.Msg;
             IntPtr wParam = msg.WParam;
             IntPtr lParam = msg.LParam;
-            switch (Msg)
+            switch (msg.Msg)
             {
                 case WM_SWAN_MESSAGE://收到消息
                     // For received data, wParam points to the native bytes and lParam holds their
