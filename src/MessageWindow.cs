@@ -200,11 +200,11 @@ namespace Micaps.AddIn.UDPMessageCenter
                     int nCopyBytes = lParam.ToInt32();
                     if (wParam != IntPtr.Zero && nCopyBytes > 0)
                     {
-                        byte[] a = new byte[nCopyBytes];
-                        Marshal.Copy(wParam, a, 0, nCopyBytes);
+                        byte[] bytes = new byte[nCopyBytes];
+                        Marshal.Copy(wParam, bytes, 0, nCopyBytes);
                         // Bytes are decoded with the system ANSI code page, so sender and receiver
                         // must share it.
-                        string strReceived = System.Text.Encoding.Default.GetString(a);
+                        string strReceived = System.Text.Encoding.Default.GetString(bytes);
                         // The type is the text before the first space; text with no space is
                         // counted and then dropped.
                         int iIndex = strReceived.IndexOf(" ");
@@ -232,65 +232,65 @@ namespace Micaps.AddIn.UDPMessageCenter
                     recvnum++;
                     break;
                 case WM_SWAN_LOG://收到日志消息
-                    int n1 = lParam.ToInt32();
-                    if (wParam != IntPtr.Zero && n1 > 0)
+                    int nLogBytes = lParam.ToInt32();
+                    if (wParam != IntPtr.Zero && nLogBytes > 0)
                     {
-                        byte[] a1 = new byte[n1];
-                        Marshal.Copy(wParam, a1, 0, n1);
+                        byte[] logBytes = new byte[nLogBytes];
+                        Marshal.Copy(wParam, logBytes, 0, nLogBytes);
                     }
 
                     recvnum++;
                     break;
                 case WM_SWAN_STATUS://状态发生了改变
                     // For status messages, wParam holds the kind of change rather than a pointer.
-                    int l = wParam.ToInt32();
+                    int iChange = wParam.ToInt32();
 
-                    if (l == WM_SWANSERVERCHANGE)
+                    if (iChange == WM_SWANSERVERCHANGE)
                     {
                         //服务器状态发生改变时，需更新服务器列表
-                        int n2 = 0;
-                        // The native side returns a contiguous array of n2 records plus its count
+                        int nServers = 0;
+                        // The native side returns a contiguous array of nServers records plus its count
                         // through the ref argument.
-                        IntPtr p2 = getServerList(ref n2);
+                        IntPtr pServer = getServerList(ref nServers);
                         // A new list each time makes it a full snapshot; a count of zero leaves it
                         // empty and still records and announces the change.
                         m_objServerList = new List<PEERINFO>();
-                        for (int j = 0; j < n2; j++)
+                        for (int j = 0; j < nServers; j++)
                         {
                             //转成结构体
                             PEERINFO pInfo =
-                              (PEERINFO)Marshal.PtrToStructure(p2, typeof(PEERINFO));
+                              (PEERINFO)Marshal.PtrToStructure(pServer, typeof(PEERINFO));
                             //保存该服务器
                             m_objServerList.Add(pInfo);
                             //下一个
-                            long temp = p2.ToInt64();
+                            long temp = pServer.ToInt64();
                             // Each step moves by the managed size of one record, which only lands
                             // on the next record while the two layouts agree.
                             temp += Marshal.SizeOf(pInfo);
-                            p2 = new IntPtr(temp);
+                            pServer = new IntPtr(temp);
                         }
                         //改变服务列表
                         _servers = new ServerList() { Servers = m_objServerList };
                         AddToList(_servers);
                     }
-                    else if (l == WM_SWANUSERCHANGE)
+                    else if (iChange == WM_SWANUSERCHANGE)
                     {
                         //用户状态发生了改变时，需更新用户列表状态
-                        int n = 0;
-                        IntPtr p = getLiveUserList(ref n);
+                        int nUsers = 0;
+                        IntPtr pUser = getLiveUserList(ref nUsers);
                         //更新在线用户列表
                         _userList = new List<PEERINFO>();
-                        for (int j = 0; j < n; j++)
+                        for (int j = 0; j < nUsers; j++)
                         {
                             //转成结构体
                             PEERINFO pInfo =
-                              (PEERINFO)Marshal.PtrToStructure(p, typeof(PEERINFO));
+                              (PEERINFO)Marshal.PtrToStructure(pUser, typeof(PEERINFO));
                             //保存该用户
                             _userList.Add(pInfo);
                             //下一个
-                            long temp = p.ToInt64();
+                            long temp = pUser.ToInt64();
                             temp += Marshal.SizeOf(pInfo);
-                            p = new IntPtr(temp);
+                            pUser = new IntPtr(temp);
                         }
                         //改变用户列表
                         _users = new UserList() { Users = _userList };
