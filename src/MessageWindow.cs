@@ -344,11 +344,11 @@ namespace Micaps.AddIn.UDPMessageCenter
         /// <summary>
         /// With no subscribers, nothing is raised.
         /// </summary>
-        private void ChangeProperty(string value)
+        private void ChangeProperty(string propertyName)
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(value));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
         /// <summary>
