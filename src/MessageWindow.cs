@@ -355,18 +355,18 @@ namespace Micaps.AddIn.UDPMessageCenter
         /// Command stays at its default, so receivers can tell this apart only by the type of
         /// UserData.
         /// </summary>
-        private void SendObjectWithoutCommandMessage(object objServerList)
+        private void SendObjectWithoutCommandMessage(object userData)
         {
             MessageBody objMsgBody = new MessageBody();
-            objMsgBody.UserData = objServerList;
+            objMsgBody.UserData = userData;
             MessageProcessor.Instance.SendLocal(objMsgBody);
         }
 
-        private void SendObjectMessage(object objServerList, string command)
+        private void SendObjectMessage(object userData, string command)
         {
             MessageBody objMsgBody = new MessageBody();
             objMsgBody.Command = command;
-            objMsgBody.UserData = objServerList;
+            objMsgBody.UserData = userData;
             MessageProcessor.Instance.SendLocal(objMsgBody);
         }
         private void SendStringMessage(string command)
